@@ -10,7 +10,7 @@ using System.Windows.Forms;
 
 namespace ComExplorerNamespace
 {
-    public static class ComExplorer
+    public static partial class ComExplorer
     {
         public static string assemblyStoreFolder = Path.GetTempPath();
         public delegate int OnClassEvent(int hParent, int index, string sTypeBase, string sTypeNet, string sCLSID, int nEvents, int nProps, int nIndexedProps);
@@ -42,8 +42,10 @@ namespace ComExplorerNamespace
             RegKind_None = 2
         }
 
+#if WINDOWS
         [DllImport("oleaut32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
         private static extern void LoadTypeLibEx(string strTypeLibName, RegKind regKind, [MarshalAs(UnmanagedType.Interface)] out object typeLib);
+#endif
 
         private static Dictionary<string, TypeLibInfo> tlbCashe = new Dictionary<string, TypeLibInfo>();
 
