@@ -259,10 +259,10 @@ namespace ComExplorerNamespace
         {
             // Matches by simple name across the Ax assembly, e.g. class AxPlayer looks for
             // AxPlayerEventMulticaster; null when absent.
-            string fullName = type.Name + "EventMulticaster";
+            string multicasterName = type.Name + "EventMulticaster";
             foreach (Type t in asm.GetTypes())
             {
-                if (t.Name == fullName)
+                if (t.Name == multicasterName)
                     return t;
             }
             return null;
@@ -311,8 +311,7 @@ namespace ComExplorerNamespace
         {
             string objectName = "AxVideoDxPlayer1";
             string lang = "C#";
-            int ret_value = ComExplorerNamespace.Program.myMain(DllFileName, sDllGuidOrClassCLSID, version, objectName, lang);
-            return ret_value;
+            return Program.myMain(DllFileName, sDllGuidOrClassCLSID, version, objectName, lang);
         }
 
     }
