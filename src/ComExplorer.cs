@@ -298,7 +298,7 @@ namespace ComExplorerNamespace
 
         public static string GetTypeClsid(Type type)
         {
-            System.Windows.Forms.AxHost.ClsidAttribute[] clsids = (System.Windows.Forms.AxHost.ClsidAttribute[])type.GetCustomAttributes(typeof(System.Windows.Forms.AxHost.ClsidAttribute), false);
+            AxHost.ClsidAttribute[] clsids = (AxHost.ClsidAttribute[])type.GetCustomAttributes(typeof(AxHost.ClsidAttribute), false);
             if (clsids != null && clsids.Length > 0)
             {
                 // Empty string means the type carries no AxHost.Clsid attribute.
